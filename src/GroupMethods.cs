@@ -1446,7 +1446,8 @@ namespace Evledex.ActiveDirectory
             var tokenGroups = GetTokenGroups(dn);
             if (tokenGroups == null) return (new SecurityIdentifier[0]);  // Object not found
 
-            var securityIdentifiers = tokenGroups.Select(x => x.Translate(typeof(SecurityIdentifier)) as SecurityIdentifier).ToArray();
+            // Read through the indexer: Mono's IdentityReferenceCollection has no enumerator.
+            var securityIdentifiers = Enumerable.Range(0, tokenGroups.Count).Select(i => tokenGroups[i].Translate(typeof(SecurityIdentifier)) as SecurityIdentifier).ToArray();
 
             return securityIdentifiers;
         }

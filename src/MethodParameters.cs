@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Security;
 using System.Security.Principal;
 using System.DirectoryServices;
-using ADDataAccess;
+using static Evledex.ActiveDirectory.ADDataAccess;
 
 namespace Evledex.ActiveDirectory
 {

@@ -84,7 +84,7 @@ namespace Evledex.ActiveDirectory
                     string currentDN = DN;
 
                     // check domain
-                    var domainConf = ADDataAccess.ADDomainInfo.Where(x => x.NetbiosDomainName == Domain).FirstOrDefault();
+                    var domainConf = ADDataAccess.ADDomainInfo.Where(x => x.NetbiosDomainName == DomainCN).FirstOrDefault();
                     if (domainConf != null)
                     {
                         // Replace removes every occurrence of the domain suffix, not only the last
