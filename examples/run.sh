@@ -6,5 +6,5 @@ cd "$(dirname "$0")/.."
 . stubs/domain-controller/env.sh
 bash scripts/install.sh
 bash stubs/domain-controller/dc.sh start
-dotnet build examples/Example -v q -nologo
+dotnet build examples/Example -v q -nologo -clp:ErrorsOnly
 mono examples/Example/bin/Debug/net48/Example.exe

@@ -12,18 +12,13 @@ namespace System.DirectoryServices.AccountManagement
     /// <summary>The kind of store a context works on; only Domain is served.</summary>
     public enum ContextType
     {
-        Machine,
-        Domain,
-        ApplicationDirectory
+        Domain = 1
     }
 
     /// <summary>Bind options; here every bind is a simple bind whatever they say.</summary>
     [Flags]
     public enum ContextOptions
     {
-        Negotiate = 1,
-        SimpleBind = 2,
-        SecureSocketLayer = 4,
         Signing = 8,
         Sealing = 16,
         ServerBind = 32
@@ -119,18 +114,33 @@ namespace System.DirectoryServices.AccountManagement
             }
             finally
             {
-                if (c.Connected)
-                {
-                    c.Disconnect();
-                }
+                Disconnect(c);
             }
         }
 
         /// <summary>Closes the connection.</summary>
         public void Dispose()
         {
-            connection?.Disconnect();
+            if (connection != null)
+            {
+                Disconnect(connection);
+            }
             connection = null;
+        }
+
+        // Novell's Disconnect at times throws on a race with its own reader thread.
+        private static void Disconnect(LdapConnection c)
+        {
+            try
+            {
+                if (c.Connected)
+                {
+                    c.Disconnect();
+                }
+            }
+            catch (NullReferenceException)
+            {
+            }
         }
 
         internal List<LdapEntry> Search(string searchBase, string filter)

@@ -1,54 +1,10 @@
-// Stands in for System.DirectoryServices' ActiveDirectorySecurity, ActiveDirectoryAccessRule and
-// ActiveDirectoryRights (Windows) on Mono, over System.Security.AccessControl's DirectoryObjectSecurity.
+// Stands in for System.DirectoryServices' ActiveDirectorySecurity and ActiveDirectoryAccessRule
+// (Windows) on Mono, over System.Security.AccessControl's DirectoryObjectSecurity.
 using System.Security.AccessControl;
 using System.Security.Principal;
 
 namespace System.DirectoryServices
 {
-    /// <summary>Access rights on directory objects.</summary>
-    [Flags]
-    public enum ActiveDirectoryRights
-    {
-        /// <summary>Create children.</summary>
-        CreateChild = 0x1,
-        /// <summary>Delete children.</summary>
-        DeleteChild = 0x2,
-        /// <summary>List children.</summary>
-        ListChildren = 0x4,
-        /// <summary>Validated write.</summary>
-        Self = 0x8,
-        /// <summary>Read properties.</summary>
-        ReadProperty = 0x10,
-        /// <summary>Write properties.</summary>
-        WriteProperty = 0x20,
-        /// <summary>Delete a subtree.</summary>
-        DeleteTree = 0x40,
-        /// <summary>List the object.</summary>
-        ListObject = 0x80,
-        /// <summary>Extended right.</summary>
-        ExtendedRight = 0x100,
-        /// <summary>Delete the object.</summary>
-        Delete = 0x10000,
-        /// <summary>Read the security descriptor.</summary>
-        ReadControl = 0x20000,
-        /// <summary>List children and read control.</summary>
-        GenericExecute = 0x20004,
-        /// <summary>Write properties, validated write, read control.</summary>
-        GenericWrite = 0x20028,
-        /// <summary>List, read properties, list object, read control.</summary>
-        GenericRead = 0x20094,
-        /// <summary>Change the DACL.</summary>
-        WriteDacl = 0x40000,
-        /// <summary>Change the owner.</summary>
-        WriteOwner = 0x80000,
-        /// <summary>All standard and directory rights.</summary>
-        GenericAll = 0xF01FF,
-        /// <summary>Synchronize.</summary>
-        Synchronize = 0x100000,
-        /// <summary>Access the SACL.</summary>
-        AccessSystemSecurity = 0x1000000
-    }
-
     /// <summary>The security descriptor of a directory object.</summary>
     public class ActiveDirectorySecurity : DirectoryObjectSecurity
     {
@@ -57,10 +13,10 @@ namespace System.DirectoryServices
         {
         }
 
-        /// <summary>The type of the rights enumeration.</summary>
+        /// <summary>The type of the rights (a plain access mask here).</summary>
         public override Type AccessRightType
         {
-            get { return typeof(ActiveDirectoryRights); }
+            get { return typeof(int); }
         }
 
         /// <summary>The type of the access rules.</summary>
@@ -108,10 +64,5 @@ namespace System.DirectoryServices
         {
         }
 
-        /// <summary>The rights the rule grants or denies.</summary>
-        public ActiveDirectoryRights ActiveDirectoryRights
-        {
-            get { return (ActiveDirectoryRights)AccessMask; }
-        }
     }
 }

@@ -22,11 +22,6 @@ namespace System.DirectoryServices
     /// <summary>Searches the directory below a DirectoryEntry.</summary>
     public class DirectorySearcher : IDisposable
     {
-        /// <summary>A searcher with no root (the default naming context), filter (objectClass=*), subtree scope.</summary>
-        public DirectorySearcher()
-        {
-        }
-
         /// <summary>A searcher with the given root, filter, attributes (none: all) and scope.</summary>
         public DirectorySearcher(DirectoryEntry searchRoot, string filter, string[] propertiesToLoad, SearchScope scope)
         {
@@ -73,9 +68,7 @@ namespace System.DirectoryServices
 
         private List<SearchResult> Find(int sizeLimit)
         {
-            string rootPath = SearchRoot != null ? SearchRoot.Path
-                : "LDAP://" + new DirectoryEntry("LDAP://RootDSE").Properties["defaultNamingContext"].Value;
-            var root = AdsPath.Parse(rootPath);
+            var root = AdsPath.Parse(SearchRoot.Path);
             string filter = string.IsNullOrWhiteSpace(Filter) ? "(objectClass=*)" : Filter.Trim();
             if (!filter.StartsWith("(", StringComparison.Ordinal))
             {
@@ -130,18 +123,6 @@ namespace System.DirectoryServices
         internal SearchResultCollection(List<SearchResult> results)
         {
             this.results = results;
-        }
-
-        /// <summary>The number of results.</summary>
-        public int Count
-        {
-            get { return results.Count; }
-        }
-
-        /// <summary>The result at an index.</summary>
-        public SearchResult this[int index]
-        {
-            get { return results[index]; }
         }
 
         /// <summary>Enumerates the results.</summary>

@@ -83,10 +83,22 @@ namespace System.DirectoryServices
             }
             finally
             {
+                Disconnect(c);
+            }
+        }
+
+        /// <summary>Closes the connection; Novell's Disconnect at times throws on its own reader thread's race.</summary>
+        public static void Disconnect(LdapConnection c)
+        {
+            try
+            {
                 if (c.Connected)
                 {
                     c.Disconnect();
                 }
+            }
+            catch (NullReferenceException)
+            {
             }
         }
 

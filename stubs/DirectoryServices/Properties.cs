@@ -35,12 +35,6 @@ namespace System.DirectoryServices
             get { return All.Where(p => p.Count > 0).Select(p => p.Name).ToList(); }
         }
 
-        /// <summary>The number of attributes that have values.</summary>
-        public int Count
-        {
-            get { return All.Count(p => p.Count > 0); }
-        }
-
         internal IEnumerable<PropertyValueCollection> All
         {
             get { return items.Values; }
@@ -123,15 +117,6 @@ namespace System.DirectoryServices
             return values.Count - 1;
         }
 
-        /// <summary>Appends several values.</summary>
-        public void AddRange(object[] value)
-        {
-            foreach (object v in value)
-            {
-                Add(v);
-            }
-        }
-
         /// <summary>Removes a value; on commit just that value is deleted.</summary>
         public void Remove(object value)
         {
@@ -145,12 +130,6 @@ namespace System.DirectoryServices
             {
                 Change(LdapModification.DELETE).Add(value);
             }
-        }
-
-        /// <summary>True when the value is present (strings compare case-insensitively, as AD does).</summary>
-        public bool Contains(object value)
-        {
-            return values.Any(v => Same(v, value));
         }
 
         /// <summary>Enumerates the values.</summary>
@@ -208,18 +187,6 @@ namespace System.DirectoryServices
         public ICollection PropertyNames
         {
             get { return items.Keys.ToList(); }
-        }
-
-        /// <summary>The number of returned attributes.</summary>
-        public int Count
-        {
-            get { return items.Count; }
-        }
-
-        /// <summary>True when the attribute was returned.</summary>
-        public bool Contains(string propertyName)
-        {
-            return items.ContainsKey(propertyName);
         }
 
         internal void Add(string name, object[] values)

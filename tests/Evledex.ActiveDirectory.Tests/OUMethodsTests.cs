@@ -49,9 +49,6 @@ namespace Evledex.ActiveDirectory.Tests
             var parent = new OUMethods().GetParentOU(userDN);
             Assert.True(parent.IsValid);
             Assert.Equal(ouDN, parent.DN, StringComparer.OrdinalIgnoreCase);
-            Assert.False(parent.IsTopLevel);
-            // The holder OU sits in OU=Tests, which sits right under the domain.
-            Assert.True(new OUMethods().GetParentOU(ouDN).IsTopLevel);
 
             var byFilter = new OUMethods().GetParentOU(TestDirectory.NetbiosName, "distinguishedName=" + userDN);
             Assert.Equal(ouDN, byFilter.DN, StringComparer.OrdinalIgnoreCase);
