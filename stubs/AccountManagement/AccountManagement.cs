@@ -27,10 +27,7 @@ namespace System.DirectoryServices.AccountManagement
     /// <summary>How FindByIdentity reads the identity value.</summary>
     public enum IdentityType
     {
-        SamAccountName,
-        UserPrincipalName,
-        DistinguishedName,
-        Sid
+        SamAccountName
     }
 
     /// <summary>A connection to a domain controller, bound with LDAP_USER/LDAP_PASSWORD.</summary>
@@ -209,24 +206,20 @@ namespace System.DirectoryServices.AccountManagement
         internal static LdapEntry FindOne(PrincipalContext context, string classFilter, IdentityType? type, string value)
         {
             string filter;
-            if (type == IdentityType.Sid || type == null && value.StartsWith("S-1-", StringComparison.OrdinalIgnoreCase))
+            if (type == IdentityType.SamAccountName)
+            {
+                filter = "(sAMAccountName=" + Escape(value) + ")";
+            }
+            else if (value.StartsWith("S-1-", StringComparison.OrdinalIgnoreCase))
             {
                 var sid = new SecurityIdentifier(value);
                 var bytes = new byte[sid.BinaryLength];
                 sid.GetBinaryForm(bytes, 0);
                 filter = "(objectSid=" + string.Concat(bytes.Select(b => "\\" + b.ToString("x2"))) + ")";
             }
-            else if (type == IdentityType.DistinguishedName || type == null && value.Contains("="))
+            else if (value.Contains("="))
             {
                 filter = "(distinguishedName=" + Escape(value) + ")";
-            }
-            else if (type == IdentityType.UserPrincipalName)
-            {
-                filter = "(userPrincipalName=" + Escape(value) + ")";
-            }
-            else if (type == IdentityType.SamAccountName)
-            {
-                filter = "(sAMAccountName=" + Escape(value) + ")";
             }
             else
             {

@@ -37,11 +37,6 @@ namespace System.DirectoryServices
                 p.Server = rest.Substring(0, slash);
                 rest = rest.Substring(slash + 1);
             }
-            else if (rest.IndexOf('=') < 0 && !rest.Equals("RootDSE", StringComparison.OrdinalIgnoreCase) && rest.Length > 0)
-            {
-                p.Server = rest;
-                rest = "";
-            }
             p.DN = rest.Equals("RootDSE", StringComparison.OrdinalIgnoreCase) ? "" : rest.Replace("\\/", "/");
             p.Port = p.Scheme == "GC" ? 3268 : 389;
             p.Host = string.IsNullOrEmpty(p.Server) ? Environment.GetEnvironmentVariable("LDAP_SERVER") : p.Server;
