@@ -1,5 +1,6 @@
 // Stands in for Windows' System.DirectoryServices.AccountManagement (Mono has none): only the members
-// the library calls, over Mono's Novell.Directory.Ldap with simple binds.
+// the library calls, over Mono's Novell.Directory.Ldap with simple binds; connections close through the
+// System.DirectoryServices stand-in's LdapServer.Disconnect.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -111,7 +112,7 @@ namespace System.DirectoryServices.AccountManagement
             }
             finally
             {
-                Disconnect(c);
+                LdapServer.Disconnect(c);
             }
         }
 
@@ -120,24 +121,9 @@ namespace System.DirectoryServices.AccountManagement
         {
             if (connection != null)
             {
-                Disconnect(connection);
+                LdapServer.Disconnect(connection);
             }
             connection = null;
-        }
-
-        // Novell's Disconnect at times throws on a race with its own reader thread.
-        private static void Disconnect(LdapConnection c)
-        {
-            try
-            {
-                if (c.Connected)
-                {
-                    c.Disconnect();
-                }
-            }
-            catch (NullReferenceException)
-            {
-            }
         }
 
         internal List<LdapEntry> Search(string searchBase, string filter)

@@ -4,9 +4,11 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Novell.Directory.Ldap;
 using Novell.Directory.Ldap.Asn1;
 
@@ -82,9 +84,15 @@ namespace System.DirectoryServices
             }
         }
 
-        /// <summary>Closes the connection; Novell's Disconnect at times throws on its own reader thread's race.</summary>
+        /// <summary>Closes the connection. Novell's reader thread dies of an ObjectDisposedException, and takes the
+        /// process with it, when the stream closes before it is back in its read: so it is stopped first.</summary>
         public static void Disconnect(LdapConnection c)
         {
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            object connection = typeof(LdapConnection).GetProperty("Connection", flags).GetValue(c, null);
+            var reader = connection?.GetType().GetField("reader", flags).GetValue(connection) as Thread;
+            reader?.Abort();
+            reader?.Join();
             try
             {
                 if (c.Connected)
