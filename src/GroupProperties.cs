@@ -17,11 +17,6 @@ namespace Evledex.ActiveDirectory
         public static readonly string ObjectCategoryShortName = "group";
 
         /// <summary>
-        /// List of LDAP string attributes to GetLdapProperties()
-        /// </summary>
-        public static readonly string[] AttributesToGet;
-
-        /// <summary>
         /// Scope and kind of the group, from the "groupType" attribute.
         /// </summary>
         public ADDataAccess.GroupTypeFlags GroupType { get; private set; }
@@ -30,14 +25,6 @@ namespace Evledex.ActiveDirectory
         /// The group's member DNs (key) as GetGroupMemberDNs() read them last.
         /// </summary>
         public Dictionary<string, int> Member { get; private set; }
-
-        static GroupProperties()
-        {
-            var temp = new List<string>();
-            temp.Add("groupType");
-            temp.AddRange(UserGroupComputerProperties.AttributesToGet);
-            AttributesToGet = temp.ToArray();
-        }
 
         public GroupProperties()
         {

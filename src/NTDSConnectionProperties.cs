@@ -41,35 +41,11 @@ namespace Evledex.ActiveDirectory
             FromServer = String.Empty;
         }
 
-        public override void GetLdapProperties(DirectoryEntry directoryEntry)
-        {
-            if (directoryEntry == null) return;
-
-            base.GetLdapProperties(directoryEntry);
-            ProcessResults();
-
-            var stackTrace = new System.Diagnostics.StackTrace();
-            if (stackTrace != null && !String.Equals(stackTrace.GetFrames()[1].GetMethod().Name, stackTrace.GetFrames()[0].GetMethod().Name))
-                Attributes = null;
-        }
-
         public override void GetLdapProperties(SearchResult result)
         {
             if (result == null) return;
 
             base.GetLdapProperties(result);
-            ProcessResults();
-
-            var stackTrace = new System.Diagnostics.StackTrace();
-            if (stackTrace != null && !String.Equals(stackTrace.GetFrames()[1].GetMethod().Name, stackTrace.GetFrames()[0].GetMethod().Name))
-                Attributes = null;
-        }
-
-        public override void GetLdapProperties(List<string> ldifOutput)
-        {
-            if (ldifOutput == null) return;
-
-            base.GetLdapProperties(ldifOutput);
             ProcessResults();
 
             var stackTrace = new System.Diagnostics.StackTrace();

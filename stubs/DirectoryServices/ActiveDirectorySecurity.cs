@@ -63,6 +63,5 @@ namespace System.DirectoryServices
             : base(identity, accessMask, isInherited, inheritanceFlags, propagationFlags, objectType, inheritedObjectType, type)
         {
         }
-
     }
 }

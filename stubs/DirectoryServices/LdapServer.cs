@@ -93,15 +93,9 @@ namespace System.DirectoryServices
             var reader = connection?.GetType().GetField("reader", flags).GetValue(connection) as Thread;
             reader?.Abort();
             reader?.Join();
-            try
+            if (c.Connected)
             {
-                if (c.Connected)
-                {
-                    c.Disconnect();
-                }
-            }
-            catch (NullReferenceException)
-            {
+                c.Disconnect();
             }
         }
 

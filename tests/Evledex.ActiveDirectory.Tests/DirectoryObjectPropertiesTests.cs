@@ -124,7 +124,7 @@ namespace Evledex.ActiveDirectory.Tests
             Assert.Equal(ADDataAccess.SamAccountType.UserObject, u.SamAccountType);
             Assert.True(u.ObjectSid.IsAccountSid());
 
-            var g = Assert.Single(ADDataAccess.GetADObjectProperties<GroupProperties>(ou, GroupProperties.AttributesToGet, null, Scope.LocalPartition));
+            var g = Assert.Single(ADDataAccess.GetADObjectProperties<GroupProperties>(ou, null, null, Scope.LocalPartition));
             Assert.True(g.IsValid);
             Assert.Equal(ADDataAccess.GroupTypeFlags.Security | ADDataAccess.GroupTypeFlags.Global, g.GroupType);
             Assert.Equal(ADDataAccess.SamAccountType.GroupObject, g.SamAccountType);
