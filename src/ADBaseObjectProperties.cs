@@ -90,7 +90,8 @@ namespace Evledex.ActiveDirectory
 
         /// <summary>
         /// Fills Attributes from the LDIF lines of one object: "name: value", "name:: base64"
-        /// (kept as the Base64 text), folded lines joined; the "dn:" line gives the DN.
+        /// (decoded: text when it is UTF-8 without control characters, else the bytes), folded
+        /// lines joined; the "dn:" line gives the DN.
         /// </summary>
         public virtual void GetLdapProperties(List<string> ldifOutput)
         {
@@ -115,19 +116,34 @@ namespace Evledex.ActiveDirectory
 
                 var name = line.Substring(0, colon);
                 var base64 = line.Length > colon + 1 && line[colon + 1] == ':';
-                var value = line.Substring(colon + (base64 ? 2 : 1)).TrimStart(' ');
+                var text = line.Substring(colon + (base64 ? 2 : 1)).TrimStart(' ');
+                var value = base64 ? FromLdifBase64(text) : text;
 
-                if (string.Equals(name, "dn", StringComparison.OrdinalIgnoreCase))
-                {
-                    name = "distinguishedName";
-                    if (base64) value = Encoding.UTF8.GetString(value.FromBase64());
-                }
+                if (string.Equals(name, "dn", StringComparison.OrdinalIgnoreCase)) name = "distinguishedName";
 
                 if (!values.ContainsKey(name)) values[name] = new List<object>();
                 values[name].Add(value);
             }
 
             SetAttributes(values.Keys, x => values[x], null);
+        }
+
+        /// <summary>
+        /// Decodes an LDIF Base64 value: the text when the bytes are strict UTF-8 without control
+        /// characters, else the bytes, as a directory read gives binary values.
+        /// </summary>
+        private static object FromLdifBase64(string base64)
+        {
+            var bytes = base64.FromBase64();
+            try
+            {
+                var text = new UTF8Encoding(false, true).GetString(bytes);
+                if (!text.Any(char.IsControl)) return text;
+            }
+            catch (DecoderFallbackException)
+            {
+            }
+            return bytes;
         }
 
         /// <summary>

@@ -48,24 +48,38 @@ namespace Evledex.ActiveDirectory.Tests
         }
 
         [Fact]
-        public void Base64DnAndNumericValuesAreReadForAGroup()
+        public void NTDSSettingsAreLoadedWithTheirBinaryInvocationId()
         {
-            var ldif = new List<string>
-            {
-                // "CN=Zoë Ölund,OU=Staff,..." is printed in Base64 because it is not plain ASCII.
+            var settings = Load<NTDSSettingsProperties>(
+                $"dn: CN=NTDS Settings,CN=DC1,CN=Servers,CN=Default-First-Site-Name,CN=Sites,CN=Configuration,{TestDirectory.DomainDN}",
+                "invocationId:: HCo7X06dekuMIQ5vPZp7Qg==",
+                $"objectCategory: CN=NTDS-DSA,{Schema}");
+
+            Assert.Equal(new Guid("5f3b2a1c-9d4e-4b7a-8c21-0e6f3d9a7b42"), settings.InvocationId);
+        }
+
+        [Fact]
+        public void Base64TextAndNumericValuesAreReadForAGroup()
+        {
+            // Values that are not plain ASCII are printed in Base64: "CN=Zoë Ölund,OU=Staff,..." and "Büro Zürich".
+            var group = Load<GroupProperties>(
                 "dn:: Q049Wm/DqyDDlmx1bmQsT1U9U3RhZmYsREM9ZXZsZWRleCxEQz10ZXN0",
                 "groupType: -2147483640",
-                "sAMAccountName: zoe",
-                $"objectCategory: CN=Group,{Schema}"
-            };
+                "description:: QsO8cm8gWsO8cmljaA==",
+                $"objectCategory: CN=Group,{Schema}");
 
-            var group = new GroupProperties();
-            group.GetLdapProperties(ldif);
-
-            Assert.True(group.IsValid);
             Assert.Equal("CN=Zoë Ölund,OU=Staff,DC=evledex,DC=test", group.DN);
             Assert.Equal("Zoë Ölund", group.CN);
+            Assert.Equal("Büro Zürich", group.Description);
             Assert.Equal(ADDataAccess.GroupTypeFlags.Security | ADDataAccess.GroupTypeFlags.Universal, group.GroupType);
+        }
+
+        private static T Load<T>(params string[] ldif) where T : ADBaseObjectProperties, new()
+        {
+            var item = new T();
+            item.GetLdapProperties(new List<string>(ldif));
+            Assert.True(item.IsValid);
+            return item;
         }
     }
 }
