@@ -21,24 +21,11 @@ namespace Evledex.ActiveDirectory
         /// </summary>
         public static readonly string ObjectCategoryShortName = "nTDSConnection";
 
-        /// <summary>
-        /// DN of the NTDS settings object of the server that this connection replicates from.
-        /// </summary>
-        public string FromServer { get; private set; }
-
-        public bool EnabledConnection { get; private set; }
-
         static NTDSConnectionProperties()
         {
             var tempList = new List<string>();
-            tempList.AddRange(new string[] { "enabledConnection", "fromServer" });
             tempList.AddRange(ADBaseObjectProperties.AttributesToGet);
             AttributesToGet = tempList.ToArray();
-        }
-
-        public NTDSConnectionProperties()
-        {
-            FromServer = String.Empty;
         }
 
         public override void GetLdapProperties(SearchResult result)
@@ -58,9 +45,6 @@ namespace Evledex.ActiveDirectory
             base.ProcessResults();
             try
             {
-                if (Attributes.ContainsKey("fromServer")) FromServer = Attributes["fromServer"][0].ToString();
-                if (Attributes.ContainsKey("enabledConnection")) EnabledConnection = Convert.ToBoolean(Attributes["enabledConnection"][0]);
-
                 IsValid = !String.IsNullOrWhiteSpace(ObjectCategory) && ObjectCategory.StartsWith("CN=NTDS-Connection,", StringComparison.CurrentCultureIgnoreCase);
             }
             catch (Exception ex)

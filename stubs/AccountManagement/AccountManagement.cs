@@ -196,13 +196,6 @@ namespace System.DirectoryServices.AccountManagement
             {
                 filter = "(sAMAccountName=" + Escape(value) + ")";
             }
-            else if (value.StartsWith("S-1-", StringComparison.OrdinalIgnoreCase))
-            {
-                var sid = new SecurityIdentifier(value);
-                var bytes = new byte[sid.BinaryLength];
-                sid.GetBinaryForm(bytes, 0);
-                filter = "(objectSid=" + string.Concat(bytes.Select(b => "\\" + b.ToString("x2"))) + ")";
-            }
             else if (value.Contains("="))
             {
                 filter = "(distinguishedName=" + Escape(value) + ")";

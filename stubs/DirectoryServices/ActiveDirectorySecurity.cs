@@ -48,12 +48,6 @@ namespace System.DirectoryServices
         {
             throw new NotSupportedException();
         }
-
-        /// <summary>Audit rules are not read by this stand-in.</summary>
-        public override AuditRule AuditRuleFactory(IdentityReference identityReference, int accessMask, bool isInherited, InheritanceFlags inheritanceFlags, PropagationFlags propagationFlags, AuditFlags flags, Guid objectType, Guid inheritedObjectType)
-        {
-            throw new NotSupportedException();
-        }
     }
 
     /// <summary>An access rule of a directory object's security descriptor.</summary>

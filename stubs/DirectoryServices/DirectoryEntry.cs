@@ -33,16 +33,6 @@ namespace System.DirectoryServices
         /// <summary>The ADSI path of the object.</summary>
         public string Path { get; }
 
-        /// <summary>The relative name of the object, e.g. "CN=x".</summary>
-        public string Name
-        {
-            get
-            {
-                int end = LdapServer.RdnEnd(path.DN);
-                return end < 0 ? path.DN : path.DN.Substring(0, end);
-            }
-        }
-
         /// <summary>The parent object, on the same server.</summary>
         public DirectoryEntry Parent
         {

@@ -74,11 +74,7 @@ namespace System.DirectoryServices
             {
                 filter = "(" + filter + ")";
             }
-            string[] attrs = LdapServer.Request(PropertiesToLoad.Cast<string>().Where(a => !a.Equals("adspath", StringComparison.OrdinalIgnoreCase)));
-            if (PropertiesToLoad.Count > 0 && attrs.Length == 0)
-            {
-                attrs = new[] { "1.1" };
-            }
+            string[] attrs = LdapServer.Request(PropertiesToLoad.Cast<string>());
             return LdapServer.Run(root, c =>
             {
                 var found = LdapServer.Search(c, root.DN, (int)SearchScope, filter, attrs.Length == 0 ? null : attrs, sizeLimit, sizeLimit == 1 ? 0 : PageSize);
@@ -99,7 +95,6 @@ namespace System.DirectoryServices
             {
                 Properties.Add(a.Name, LdapServer.Values(a, schema));
             }
-            Properties.Add("adspath", new object[] { path });
         }
 
         /// <summary>The ADSI path of the object, on the search root's scheme and server.</summary>

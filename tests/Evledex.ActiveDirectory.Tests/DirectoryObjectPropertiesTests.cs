@@ -77,8 +77,6 @@ namespace Evledex.ActiveDirectory.Tests
 
             var read = settings.NTDSConnections.Single(x => x.DN == connection);
             Assert.True(read.IsValid);
-            Assert.True(read.EnabledConnection);
-            Assert.Equal(ServerDN, read.FromServer);
 
             var siteSettings = site.NTDSSiteSettings;
             Assert.True(siteSettings.IsValid);

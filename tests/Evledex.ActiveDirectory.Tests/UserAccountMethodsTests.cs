@@ -68,16 +68,38 @@ namespace Evledex.ActiveDirectory.Tests
         public void EnableDisableUnlock_ChangeOnlyTheirBit()
         {
             var ouDN = TestDirectory.NewOU("Flags");
-            var dn = users.CreateUserAccount(ouDN, TestDirectory.Unique("fl"));
+            var name = TestDirectory.Unique("fl");
+            var dn = users.CreateUserAccount(ouDN, name);
             users.SetPassword(dn, TestDirectory.Secure("Xy-12345abc!"));
 
             Assert.True(users.EnableAccount(dn));
             Assert.Equal(0x20, UserAccountControl(dn) & 0x22);
             Assert.True(users.DisableAccount(dn));
             Assert.Equal(0x22, UserAccountControl(dn) & 0x22);
-            Assert.True(users.UnlockAccount(dn));
-            Assert.Equal(0x22, UserAccountControl(dn) & 0x32);
             Assert.Throws<ApplicationException>(() => users.EnableAccount($"CN=Missing,{ouDN}"));
+
+            // Locked out for real by wrong passwords, with the domain's lockout threshold at 3.
+            users.EnableAccount(dn);
+            using (var domain = new DirectoryEntry(ADDataAccess.GetAdjustedBindPath(TestDirectory.DomainDN, ADDataAccess.PartitionScope.LocalPartition)))
+            {
+                try
+                {
+                    domain.Properties["lockoutThreshold"].Value = 3;
+                    domain.CommitChanges();
+                    for (var i = 0; i < 4; i++)
+                        users.AuthenticateUser(TestDirectory.NetbiosName, name, TestDirectory.Secure("Wrong-12345!"));
+                    Assert.False(users.AuthenticateUser(TestDirectory.NetbiosName, name, TestDirectory.Secure("Xy-12345abc!")));
+
+                    Assert.True(users.UnlockAccount(dn));
+                    Assert.True(users.AuthenticateUser(TestDirectory.NetbiosName, name, TestDirectory.Secure("Xy-12345abc!")));
+                    Assert.Equal(0x20, UserAccountControl(dn) & 0x32);
+                }
+                finally
+                {
+                    domain.Properties["lockoutThreshold"].Value = 0;
+                    domain.CommitChanges();
+                }
+            }
         }
 
         [Fact]
