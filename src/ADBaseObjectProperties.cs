@@ -18,7 +18,7 @@ namespace Evledex.ActiveDirectory
         /// <summary>
         /// Attributes that every derived list of attributes to get includes.
         /// </summary>
-        public static readonly string[] AttributesToGet = new string[] { "distinguishedName", "objectCategory", "name", "description" };
+        public static readonly string[] AttributesToGet = new string[] { "distinguishedName", "objectCategory", "name", "description", "instanceType" };
 
         /// <summary>
         /// The attributes read, by name in any case; cleared once the outermost GetLdapProperties

@@ -138,7 +138,7 @@ namespace Evledex.ActiveDirectory
 
                 if (Attributes.ContainsKey("msExchDeviceUserAgent")) MSExchDeviceUserAgent = Attributes["msExchDeviceUserAgent"][0].ToString();
 
-                if (Attributes.ContainsKey("msExchDeviceType")) MSExchDeviceType = Attributes["msExchDeviceType"][0].ToString();
+                if (Attributes.ContainsKey("msExchUserDisplayName")) MSExchUserDisplayName = Attributes["msExchUserDisplayName"][0].ToString();
 
                 //first sync time is stored as string, not datetime object
                 if (Attributes.ContainsKey("msExchFirstSyncTime"))

@@ -1290,10 +1290,7 @@ namespace Evledex.ActiveDirectory
                 using (var domainContext = new PrincipalContext(ContextType.Domain, availableDC.DNSName))
                 {
 
-                    // The name is passed through ADSearchFilterEncode before it goes to
-                    // FindByIdentity. A name containing characters that filter encoding changes
-                    // will not match.
-                    using (var groupPrincipal = GroupPrincipal.FindByIdentity(domainContext, IdentityType.SamAccountName, ADDataAccess.ADSearchFilterEncode(methodParameters.SamAccountName)))
+                    using (var groupPrincipal = GroupPrincipal.FindByIdentity(domainContext, IdentityType.SamAccountName, methodParameters.SamAccountName))
                     {
                         // GetMembers(true) expands nested groups. Only UserPrincipal members are
                         // kept, and users whose DNS domain is not in ADDomainInfo are skipped

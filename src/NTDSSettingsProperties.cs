@@ -192,8 +192,7 @@ namespace Evledex.ActiveDirectory
                 // read only the first value.
                 HasMasterNCs = ADDataAccess.GetMultiValuedAttribute<string>("hasMasterNCs", Attributes);
                 HasPartialReplicaNCs = ADDataAccess.GetMultiValuedAttribute<string>("hasPartialReplicaNCs", Attributes);
-                // instanceType is not listed in AttributesToGet here, so this line is filled only
-                // if the base list requests it.
+                // instanceType is not listed in AttributesToGet here; the base list requests it.
                 if (Attributes.ContainsKey("instanceType")) InstanceType = (ADDataAccess.InstanceTypeFlags)Convert.ToInt32(Attributes["instanceType"][0]);
                 // invocationId arrives as a 16-byte array. Any other length makes the Guid
                 // constructor throw.

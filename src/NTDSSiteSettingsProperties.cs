@@ -130,8 +130,8 @@ namespace Evledex.ActiveDirectory
             {
                 // evaluate results
                 if (Attributes.ContainsKey("schedule")) Schedule = (byte[])Attributes["schedule"][0];
-                // instanceType is read only if the base attribute list requests it, since this
-                // class does not ask for it.
+                // instanceType is requested by the base attribute list, since this class does
+                // not ask for it.
                 if (Attributes.ContainsKey("instanceType")) InstanceType = (ADDataAccess.InstanceTypeFlags)Convert.ToInt32(Attributes["instanceType"][0]);
                 if (Attributes.ContainsKey("interSiteTopologyGenerator")) InterSiteTopologyGenerator = Attributes["interSiteTopologyGenerator"][0].ToString();
 

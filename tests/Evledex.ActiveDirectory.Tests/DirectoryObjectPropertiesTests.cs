@@ -66,10 +66,12 @@ namespace Evledex.ActiveDirectory.Tests
             Assert.Equal(ServerDN, server.DN);
             Assert.Equal("dc1.evledex.test", server.DnsHostName, ignoreCase: true);
             Assert.Equal("CN=DC1,OU=Domain Controllers," + TestDirectory.DomainDN, server.ServerReference);
+            Assert.Equal(ADDataAccess.InstanceTypeFlags.Writable, server.InstanceType);
 
             var settings = server.NTDSSettings;
             Assert.True(settings.IsValid);
             Assert.Equal(NtdsSettingsDN, settings.DN);
+            Assert.Equal(ADDataAccess.InstanceTypeFlags.Writable, settings.InstanceType);
             Assert.True(settings.Options.HasFlag(ADDataAccess.NTDSSettingsOptionsFlags.IsGlobalCatalog));
             Assert.NotEqual(Guid.Empty, settings.InvocationId);
             Assert.Equal("CN=Schema," + ConfigurationDN, settings.DMDLocation);

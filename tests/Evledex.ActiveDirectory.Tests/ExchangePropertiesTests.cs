@@ -47,7 +47,7 @@ namespace Evledex.ActiveDirectory.Tests
             // in a form DateTime parses directly, one that is no date at all.
             var phone = TestDirectory.Create(container, "CN=iPhone§ABC123", "msExchActiveSyncDevice",
                 ("msExchDeviceID", "ABC123"), ("msExchDeviceType", "iPhone"), ("msExchDeviceModel", "iPhone 15"),
-                ("msExchDeviceEASVersion", "16.1"),
+                ("msExchDeviceEASVersion", "16.1"), ("msExchUserDisplayName", "Ann Owner"),
                 ("msExchFirstSyncTime", "20250102030405.0Z"), ("msExchLastUpdateTime", "2025-02-03 04:05:06"),
                 ("msExchVersion", Exchange2010));
             TestDirectory.Create(container, "CN=Android§XYZ789", "msExchActiveSyncDevice",
@@ -67,6 +67,7 @@ namespace Evledex.ActiveDirectory.Tests
             Assert.Equal(phone, iphone.DN);
             Assert.Equal("iPhone", iphone.MSExchDeviceType);
             Assert.Equal("iPhone 15", iphone.MSExchDeviceModel);
+            Assert.Equal("Ann Owner", iphone.MSExchUserDisplayName);
             Assert.Equal("16.1", iphone.MSExchDeviceEASVersion);
             Assert.Equal(new DateTime(2025, 1, 2, 3, 4, 5, DateTimeKind.Utc), iphone.MSExchFirstSyncTime.Value.ToUniversalTime());
             Assert.Equal(new DateTime(2025, 2, 3, 4, 5, 6), iphone.MSExchLastUpdateTime);

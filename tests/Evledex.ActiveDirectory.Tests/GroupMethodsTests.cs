@@ -167,6 +167,9 @@ namespace Evledex.ActiveDirectory.Tests
             var names = groups.GetGroupPrincipals(TestDirectory.DomainDN, name);
             var expected = new[] { n.User1, n.User2 }.Select(x => $"{TestDirectory.NetbiosName}\\{x.Substring(3, x.IndexOf(',') - 3)}");
             Assert.Equal(expected.OrderBy(x => x), names.OrderBy(x => x), StringComparer.OrdinalIgnoreCase);
+            var parens = groups.CreateGroup(n.OU, TestDirectory.Unique("Sales (EU) "), "Parens", GlobalSecurity);
+            groups.AddMemberToGroup(parens.DN, n.User1);
+            Assert.Equal(expected.Take(1), groups.GetGroupPrincipals(TestDirectory.DomainDN, parens.SamAccountName), StringComparer.OrdinalIgnoreCase);
             Assert.Throws<ApplicationException>(() => groups.GetGroupPrincipals("NOSUCHDOMAIN", name));
         }
 
