@@ -115,14 +115,15 @@ namespace Evledex.ActiveDirectory
                 if (Attributes.ContainsKey("instanceType")) InstanceType = (ADDataAccess.InstanceTypeFlags)Convert.ToInt32(Attributes["instanceType"][0]);
 
                 // The directory stores these intervals as negative counts of 100-nanosecond ticks.
-                // Duration() makes them positive: -18000000000 ticks becomes 30 minutes.
-                if (Attributes.ContainsKey("lockoutDuration")) LockoutDuration = TimeSpan.FromTicks(Convert.ToInt64(Attributes["lockoutDuration"][0])).Duration();
+                // Duration() makes them positive: -18000000000 ticks becomes 30 minutes. The minimum
+                // value, which means never, is read as TimeSpan.MaxValue.
+                if (Attributes.ContainsKey("lockoutDuration")) LockoutDuration = TimeSpan.FromTicks(Math.Max(Convert.ToInt64(Attributes["lockoutDuration"][0]), -TimeSpan.MaxValue.Ticks)).Duration();
 
                 if (Attributes.ContainsKey("lockOutObservationWindow")) LockoutObservationWindow = TimeSpan.FromTicks(Convert.ToInt64(Attributes["lockOutObservationWindow"][0])).Duration();
 
                 if (Attributes.ContainsKey("lockoutThreshold")) LockoutThreshold = Convert.ToInt32(Attributes["lockoutThreshold"][0]);
 
-                if (Attributes.ContainsKey("maxPwdAge")) MaxPasswordAge = TimeSpan.FromTicks(Convert.ToInt64(Attributes["maxPwdAge"][0])).Duration();
+                if (Attributes.ContainsKey("maxPwdAge")) MaxPasswordAge = TimeSpan.FromTicks(Math.Max(Convert.ToInt64(Attributes["maxPwdAge"][0]), -TimeSpan.MaxValue.Ticks)).Duration();
 
                 if (Attributes.ContainsKey("minPwdAge")) MinPasswordAge = TimeSpan.FromTicks(Convert.ToInt64(Attributes["minPwdAge"][0])).Duration();
 

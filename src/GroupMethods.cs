@@ -160,7 +160,7 @@ namespace Evledex.ActiveDirectory
 
                 var groupDNs = new List<string>();
 
-                var filter = string.Format("distinguishedName={0}", methodParameters.ObjectDN);
+                var filter = string.Format("distinguishedName={0}", ADDataAccess.ADSearchFilterEncode(methodParameters.ObjectDN));
                 const string PropertyToGet = "memberOf";  // https://msdn.microsoft.com/en-us/library/ms677099(v=vs.85).aspx
 
                 var searchResults = ADDataAccess.GetObjects(methodParameters.DomainDN, new string[] { PropertyToGet }, filter, ADDataAccess.PartitionScope.LocalPartition);
@@ -421,7 +421,7 @@ namespace Evledex.ActiveDirectory
                             foreach (var memberDN in group.Member.Keys)
                             {
                                 // Get each child group
-                                var childFilter = string.Format("(&(objectCategory=Group)(distinguishedName={0}))", memberDN);
+                                var childFilter = string.Format("(&(objectCategory=Group)(distinguishedName={0}))", ADDataAccess.ADSearchFilterEncode(memberDN));
                                 var childDomainDN = ADDataAccess.GetDomainDNFromDN(memberDN);
                                 var childGroups = ADDataAccess.GetADObjectProperties<GroupProperties>(childDomainDN, propertiesToGet, childFilter, ADDataAccess.PartitionScope.LocalPartition);
 
@@ -451,7 +451,7 @@ namespace Evledex.ActiveDirectory
 
                                     // Recursively search child groups
                                     var newChildGroupDNSearchCriteria = new ChildGroupDNSearchCriteria(memberDN, ADDataAccess.GetDomainDNFromDN(memberDN), childGroupDNSearchCriteria.ChildGroupDNs, childGroupDNSearchCriteria.CurrentRecursionDepth, childGroupDNSearchCriteria.Tasks, childGroupDNSearchCriteria.CTS);
-                                    childGroupDNSearchCriteria.Tasks.Add(Task.Factory.StartNew(async (x) => await GetChildGroupDNsAsync(newChildGroupDNSearchCriteria), newChildGroupDNSearchCriteria.GroupDN, newChildGroupDNSearchCriteria.CTS.Token, TaskCreationOptions.AttachedToParent, TaskScheduler.Current));
+                                    childGroupDNSearchCriteria.Tasks.Add(Task.Factory.StartNew(async (x) => await GetChildGroupDNsAsync(newChildGroupDNSearchCriteria), newChildGroupDNSearchCriteria.GroupDN, newChildGroupDNSearchCriteria.CTS.Token, TaskCreationOptions.AttachedToParent, TaskScheduler.Current).Unwrap());
 
                                 }
 
@@ -462,7 +462,7 @@ namespace Evledex.ActiveDirectory
                     else
                     {
                         // Global scope group:  save these results so we can continue to recurse.
-                        var filter2 = string.Format("(&(objectCategory=group)(memberOf={0}))", group.DN);
+                        var filter2 = string.Format("(&(objectCategory=group)(memberOf={0}))", ADDataAccess.ADSearchFilterEncode(group.DN));
                         // The Global Catalog search from the forest root finds child groups in
                         // every domain. It only returns groups whose memberOf attribute is
                         // replicated there.
@@ -490,7 +490,7 @@ namespace Evledex.ActiveDirectory
 
                             // Recursively search child groups
                             var newChildGroupDNSearchCriteria = new ChildGroupDNSearchCriteria(childGroup.DN, ADDataAccess.GetDomainDNFromDN(childGroup.DN), childGroupDNSearchCriteria.ChildGroupDNs, childGroupDNSearchCriteria.CurrentRecursionDepth, childGroupDNSearchCriteria.Tasks, childGroupDNSearchCriteria.CTS);
-                            childGroupDNSearchCriteria.Tasks.Add(Task.Factory.StartNew(async (x) => await GetChildGroupDNsAsync(newChildGroupDNSearchCriteria), newChildGroupDNSearchCriteria.GroupDN, newChildGroupDNSearchCriteria.CTS.Token, TaskCreationOptions.AttachedToParent, TaskScheduler.Current));
+                            childGroupDNSearchCriteria.Tasks.Add(Task.Factory.StartNew(async (x) => await GetChildGroupDNsAsync(newChildGroupDNSearchCriteria), newChildGroupDNSearchCriteria.GroupDN, newChildGroupDNSearchCriteria.CTS.Token, TaskCreationOptions.AttachedToParent, TaskScheduler.Current).Unwrap());
 
                         }
                     }
@@ -594,7 +594,7 @@ namespace Evledex.ActiveDirectory
                         foreach (var memberDN in group.Member.Keys)
                         {
                             // Get each child group
-                            var childFilter = string.Format("(&(objectCategory=Group)(distinguishedName={0}))", memberDN);
+                            var childFilter = string.Format("(&(objectCategory=Group)(distinguishedName={0}))", ADDataAccess.ADSearchFilterEncode(memberDN));
                             var childDomainDN = ADDataAccess.GetDomainDNFromDN(memberDN);
                             var childGroups = ADDataAccess.GetADObjectProperties<GroupProperties>(childDomainDN, propertiesToGet, childFilter, ADDataAccess.PartitionScope.LocalPartition);
                             
@@ -634,7 +634,7 @@ namespace Evledex.ActiveDirectory
                 else
                 {
                     // Global scope group:  save these results so we can continue to recurse.
-                    var filter2 = string.Format("(&(objectCategory=group)(memberOf={0}))", group.DN);
+                    var filter2 = string.Format("(&(objectCategory=group)(memberOf={0}))", ADDataAccess.ADSearchFilterEncode(group.DN));
                     var childGroups = ADDataAccess.GetADObjectProperties<GroupProperties>(ADDataAccess.ForestRootDN, propertiesToGet, filter2, ADDataAccess.PartitionScope.GlobalCatalog);
 
                     if (childGroups == null || childGroups.Count == 0)
@@ -873,7 +873,7 @@ namespace Evledex.ActiveDirectory
                 lock (groupMemberDetails) { if (groupMemberDetails.ContainsKey(groupMemberDN)) return; }
 
                 var domainDN = ADDataAccess.GetDomainDNFromDN(groupMemberDN);
-                var groupMembers = ADDataAccess.GetADObjectProperties<T>(domainDN, propertiesToGet, string.Format("distinguishedName={0}", groupMemberDN), ADDataAccess.PartitionScope.LocalPartition);
+                var groupMembers = ADDataAccess.GetADObjectProperties<T>(domainDN, propertiesToGet, string.Format("distinguishedName={0}", ADDataAccess.ADSearchFilterEncode(groupMemberDN)), ADDataAccess.PartitionScope.LocalPartition);
 
                 if (groupMembers != null && groupMembers.Count == 1)
                 {
@@ -1292,6 +1292,11 @@ namespace Evledex.ActiveDirectory
 
                     using (var groupPrincipal = GroupPrincipal.FindByIdentity(domainContext, IdentityType.SamAccountName, methodParameters.SamAccountName))
                     {
+                        if (groupPrincipal == null)
+                        {
+                            throw new ApplicationException(string.Format("Group not found: {0}", methodParameters.SamAccountName));
+                        }
+
                         // GetMembers(true) expands nested groups. Only UserPrincipal members are
                         // kept, and users whose DNS domain is not in ADDomainInfo are skipped
                         // without notice.

@@ -60,6 +60,9 @@ namespace Evledex.ActiveDirectory
                     return null;
             }
 
+            if (parentDirectoryEntry == null)
+                throw new ApplicationException($"Parent is not an OU or domain: {parentDN}");
+
             return CreateOU(ou, parentDirectoryEntry);
 
         }
@@ -97,7 +100,7 @@ namespace Evledex.ActiveDirectory
         public OUProperties GetParentOU(string objectDN)
         {
             string domain = ADDataAccess.GetDomainDNFromDN(objectDN);
-            return GetParentOU(domain, "distinguishedName=" + objectDN);
+            return GetParentOU(domain, "distinguishedName=" + ADDataAccess.ADSearchFilterEncode(objectDN));
         }
         public OUProperties GetParentOU(string domain, string filter)
         {

@@ -397,9 +397,8 @@ namespace Evledex.ActiveDirectory
         SamAccountName = samAccountName
       };
 
-      // The PrincipalContext is disposed before the principal is returned. Callers get a
-      // UserPrincipal whose context has already been closed, and they get null when no match is
-      // found.
+      // The PrincipalContext is not disposed, because the returned UserPrincipal still depends
+      // on it. Callers get null when no match is found.
       return ConnectionManager.DirectoryServerHandler (ref methodParameters, x =>
       {
         UserPrincipal userPrincipal = null;
@@ -407,10 +406,8 @@ namespace Evledex.ActiveDirectory
         ConnectionManager.AvailableDC availableDC = ConnectionManager.RandomDC (methodParameters.DomainNetbiosName);
         methodParameters.ServerNameOrAdjustedBindPath = availableDC.DNSName;
 
-        using (PrincipalContext principalContext = new PrincipalContext (ContextType.Domain, availableDC.DNSName))
-        {
-          userPrincipal = UserPrincipal.FindByIdentity (principalContext, methodParameters.SamAccountName);
-        } // PrincipalContext principalContext = new PrincipalContext (ContextType.Domain, availableDC.DnsName)
+        PrincipalContext principalContext = new PrincipalContext (ContextType.Domain, availableDC.DNSName);
+        userPrincipal = UserPrincipal.FindByIdentity (principalContext, methodParameters.SamAccountName);
 
         return userPrincipal;
       });

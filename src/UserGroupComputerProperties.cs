@@ -166,9 +166,11 @@ namespace Evledex.ActiveDirectory
             }
             else
             {
-                // With no ",OU=" the leaf ends at the first ",DC=". DN must contain one of the two
-                // markers or Substring gets a negative length and throws.
-                return DN.Substring(3, DN.IndexOf(",DC=", StringComparison.CurrentCultureIgnoreCase) - 3);
+                // With no ",OU=" the leaf ends at the first ",CN=" (a container such as CN=Users),
+                // else at the first ",DC=". DN must contain one of the markers or Substring gets a
+                // negative length and throws.
+                int end = DN.IndexOf(",CN=", StringComparison.CurrentCultureIgnoreCase);
+                return DN.Substring(3, (end > 0 ? end : DN.IndexOf(",DC=", StringComparison.CurrentCultureIgnoreCase)) - 3);
             }
         }
 
@@ -292,8 +294,9 @@ namespace Evledex.ActiveDirectory
                 // sIDHistory
                 if (Attributes.ContainsKey("sIDHistory"))
                 {
-                    // Values are appended to the existing list, so loading the same object twice
-                    // duplicates entries.
+                    // The list is refilled, so loading the same object twice does not duplicate
+                    // entries.
+                    SIDHistory.Clear();
                     for (int x = 0; x < Attributes["sIDHistory"].Count(); x++)
                     {
                         if (Attributes["sIDHistory"][x] is byte[])

@@ -1,4 +1,5 @@
 using System;
+using System.DirectoryServices;
 using System.Linq;
 using Xunit;
 using Scope = Evledex.ActiveDirectory.ADDataAccess.PartitionScope;
@@ -38,6 +39,22 @@ namespace Evledex.ActiveDirectory.Tests
             Assert.Equal(ADDataAccess.MSDSBehaviorVersionDefinition.Windows2008R2, domain.DomainFunctionalLevel);
             Assert.Equal(long.MinValue, domain.ForceLogoff);
             Assert.InRange(domain.CreationTime, new DateTime(2000, 1, 1), DateTime.Now.AddDays(1));
+
+            // Passwords that never expire: maxPwdAge holds the minimum 64-bit value.
+            using (var entry = new DirectoryEntry(ADDataAccess.GetAdjustedBindPath(TestDirectory.DomainDN, Scope.LocalPartition)))
+            {
+                try
+                {
+                    entry.Properties["maxPwdAge"].Value = long.MinValue;
+                    entry.CommitChanges();
+                    Assert.Equal(TimeSpan.MaxValue, ReadOne<DomainProperties>(TestDirectory.DomainDN).MaxPasswordAge);
+                }
+                finally
+                {
+                    entry.Properties["maxPwdAge"].Value = -TimeSpan.FromDays(42).Ticks;
+                    entry.CommitChanges();
+                }
+            }
 
             Assert.Equal(NtdsSettingsDN, ReadOne<DomainNamingMasterProperties>("CN=Partitions," + ConfigurationDN).FSMORoleOwner);
             Assert.Equal(NtdsSettingsDN, ReadOne<InfrastructureManagerProperties>(TestDirectory.DomainDN).FSMORoleOwner);

@@ -16,7 +16,8 @@ namespace Evledex.ActiveDirectory.Tests
         private readonly UserAccountMethods users = new UserAccountMethods();
 
         /// <summary>
-        /// local ∋ outer ∋ {user1, inner}, inner ∋ user2: all under a new OU.
+        /// local ∋ outer ∋ {user1, inner}, inner ∋ user2: all under a new OU; outer, inner and user2 have
+        /// parentheses in their names.
         /// </summary>
         private class Nesting
         {
@@ -28,10 +29,10 @@ namespace Evledex.ActiveDirectory.Tests
         {
             var n = new Nesting { OU = TestDirectory.NewOU("Nest") };
             n.User1 = users.CreateUserAccount(n.OU, TestDirectory.Unique("u1"));
-            n.User2Name = TestDirectory.Unique("u2");
+            n.User2Name = TestDirectory.Unique("u2 (b) ");
             n.User2 = users.CreateUserAccount(n.OU, n.User2Name);
-            n.Outer = groups.CreateGroup(n.OU, TestDirectory.Unique("outer"), "Outer", GlobalSecurity);
-            n.Inner = groups.CreateGroup(n.OU, TestDirectory.Unique("inner"), "Inner", GlobalSecurity);
+            n.Outer = groups.CreateGroup(n.OU, TestDirectory.Unique("outer (b) "), "Outer", GlobalSecurity);
+            n.Inner = groups.CreateGroup(n.OU, TestDirectory.Unique("inner (b) "), "Inner", GlobalSecurity);
             n.Local = groups.CreateGroup(n.OU, TestDirectory.Unique("local"), "Local", LocalSecurity);
             groups.AddMembersToGroup(n.Outer.DN, new List<string> { n.User1, n.Inner.DN });
             groups.AddMemberToGroup(n.Inner.DN, n.User2);
@@ -133,6 +134,7 @@ namespace Evledex.ActiveDirectory.Tests
 
             var childrenAsync = (await groups.GetChildGroupDNsAsync(n.Outer.DN));
             Assert.Equal(new[] { n.Inner.DN }, childrenAsync.Keys, StringComparer.OrdinalIgnoreCase);
+            Assert.Equal(children.Keys.OrderBy(x => x), (await groups.GetChildGroupDNsAsync(n.Local.DN)).Keys.OrderBy(x => x), StringComparer.OrdinalIgnoreCase);
 
             Assert.Empty(groups.GetChildGroupDNs(n.Inner.DN));
             Assert.Throws<ApplicationException>(() => groups.GetChildGroupDNs($"CN=NoGroup,{n.OU}"));
@@ -171,6 +173,7 @@ namespace Evledex.ActiveDirectory.Tests
             groups.AddMemberToGroup(parens.DN, n.User1);
             Assert.Equal(expected.Take(1), groups.GetGroupPrincipals(TestDirectory.DomainDN, parens.SamAccountName), StringComparer.OrdinalIgnoreCase);
             Assert.Throws<ApplicationException>(() => groups.GetGroupPrincipals("NOSUCHDOMAIN", name));
+            Assert.Throws<ApplicationException>(() => groups.GetGroupPrincipals(TestDirectory.DomainDN, "nosuchgroup"));
         }
 
         [Fact]

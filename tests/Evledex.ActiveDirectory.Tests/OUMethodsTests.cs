@@ -44,13 +44,13 @@ namespace Evledex.ActiveDirectory.Tests
         public void GetParentOU_GivesTheHoldingOUOrNullOutsideAnOU()
         {
             var ouDN = TestDirectory.NewOU("Holder");
-            var userDN = new UserAccountMethods().CreateUserAccount(ouDN, TestDirectory.Unique("po"));
+            var userDN = new UserAccountMethods().CreateUserAccount(ouDN, TestDirectory.Unique("po (b) "));
 
             var parent = new OUMethods().GetParentOU(userDN);
             Assert.True(parent.IsValid);
             Assert.Equal(ouDN, parent.DN, StringComparer.OrdinalIgnoreCase);
 
-            var byFilter = new OUMethods().GetParentOU(TestDirectory.NetbiosName, "distinguishedName=" + userDN);
+            var byFilter = new OUMethods().GetParentOU(TestDirectory.NetbiosName, "distinguishedName=" + ADDataAccess.ADSearchFilterEncode(userDN));
             Assert.Equal(ouDN, byFilter.DN, StringComparer.OrdinalIgnoreCase);
 
             // The Administrator lives in CN=Users, a container, not an OU.
