@@ -440,7 +440,7 @@ namespace Evledex.ActiveDirectory
                                     if (childGroupDNSearchCriteria.ChildGroupDNs.ContainsKey(memberDN) == false)
                                     {
                                         // Add it or update value if it already exists
-                                        childGroupDNSearchCriteria.ChildGroupDNs.AddOrUpdate(memberDN, 0, (TKey,TOldValue) => memberType);
+                                        childGroupDNSearchCriteria.ChildGroupDNs.AddOrUpdate(memberDN, 0, (key, oldValue) => memberType);
                                     }
                                     else
                                     {
@@ -462,11 +462,11 @@ namespace Evledex.ActiveDirectory
                     else
                     {
                         // Global scope group:  save these results so we can continue to recurse.
-                        var filter2 = string.Format("(&(objectCategory=group)(memberOf={0}))", ADDataAccess.ADSearchFilterEncode(group.DN));
+                        var memberOfFilter = string.Format("(&(objectCategory=group)(memberOf={0}))", ADDataAccess.ADSearchFilterEncode(group.DN));
                         // The Global Catalog search from the forest root finds child groups in
                         // every domain. It only returns groups whose memberOf attribute is
                         // replicated there.
-                        var childGroups = ADDataAccess.GetADObjectProperties<GroupProperties>(ADDataAccess.ForestRootDN, propertiesToGet, filter2, ADDataAccess.PartitionScope.GlobalCatalog);
+                        var childGroups = ADDataAccess.GetADObjectProperties<GroupProperties>(ADDataAccess.ForestRootDN, propertiesToGet, memberOfFilter, ADDataAccess.PartitionScope.GlobalCatalog);
 
                         if (childGroups == null || childGroups.Count == 0)
                         {
@@ -479,7 +479,7 @@ namespace Evledex.ActiveDirectory
                             if (childGroupDNSearchCriteria.ChildGroupDNs.ContainsKey(childGroup.DN) == false)
                             {
                                 // Add it or update value if it already exists
-                                childGroupDNSearchCriteria.ChildGroupDNs.AddOrUpdate(childGroup.DN, 0, (TKey, TOldValue) => memberType);
+                                childGroupDNSearchCriteria.ChildGroupDNs.AddOrUpdate(childGroup.DN, 0, (key, oldValue) => memberType);
                             }
                             else
                             {
@@ -611,7 +611,7 @@ namespace Evledex.ActiveDirectory
                                 if (childGroupDNSearchCriteria.ChildGroupDNs.ContainsKey(memberDN) == false)
                                 {
                                     // Add it or update value if it already exists
-                                    childGroupDNSearchCriteria.ChildGroupDNs.AddOrUpdate(memberDN, 0, (TKey, TOldValue) => memberType);
+                                    childGroupDNSearchCriteria.ChildGroupDNs.AddOrUpdate(memberDN, 0, (key, oldValue) => memberType);
                                 }
                                 else
                                 {
@@ -634,8 +634,8 @@ namespace Evledex.ActiveDirectory
                 else
                 {
                     // Global scope group:  save these results so we can continue to recurse.
-                    var filter2 = string.Format("(&(objectCategory=group)(memberOf={0}))", ADDataAccess.ADSearchFilterEncode(group.DN));
-                    var childGroups = ADDataAccess.GetADObjectProperties<GroupProperties>(ADDataAccess.ForestRootDN, propertiesToGet, filter2, ADDataAccess.PartitionScope.GlobalCatalog);
+                    var memberOfFilter = string.Format("(&(objectCategory=group)(memberOf={0}))", ADDataAccess.ADSearchFilterEncode(group.DN));
+                    var childGroups = ADDataAccess.GetADObjectProperties<GroupProperties>(ADDataAccess.ForestRootDN, propertiesToGet, memberOfFilter, ADDataAccess.PartitionScope.GlobalCatalog);
 
                     if (childGroups == null || childGroups.Count == 0)
                     {
@@ -649,7 +649,7 @@ namespace Evledex.ActiveDirectory
                         if (childGroupDNSearchCriteria.ChildGroupDNs.ContainsKey(childGroup.DN) == false)
                         {
                             // Add it or update value if it already exists
-                            childGroupDNSearchCriteria.ChildGroupDNs.AddOrUpdate(childGroup.DN, 0, (TKey, TOldValue) => memberType);
+                            childGroupDNSearchCriteria.ChildGroupDNs.AddOrUpdate(childGroup.DN, 0, (key, oldValue) => memberType);
                         }
                         else
                         {
@@ -1318,11 +1318,11 @@ namespace Evledex.ActiveDirectory
 
 
                                     // Get the domain config object for the group member to determine NetBIOS domain name from DNS domain
-                                    var adDomainNetbiosName = ADDataAccess.ADDomainInfo.Where(y => string.Equals(y.DNSDomainName, principal.Context.Name, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                                    var memberDomainInfo = ADDataAccess.ADDomainInfo.Where(y => string.Equals(y.DNSDomainName, principal.Context.Name, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
 
-                                    if (adDomainNetbiosName != null)
+                                    if (memberDomainInfo != null)
                                     {
-                                        sAMAccountNames.Add(string.Format("{0}\\{1}", adDomainNetbiosName.NetbiosDomainName, principal.SamAccountName));
+                                        sAMAccountNames.Add(string.Format("{0}\\{1}", memberDomainInfo.NetbiosDomainName, principal.SamAccountName));
                                     }
                                 }
                             }
@@ -1402,7 +1402,7 @@ namespace Evledex.ActiveDirectory
         public SecurityIdentifier[] GetTokenGroupsSIDs(string domain, string securityPrincipal)
         {
 
-            System.Diagnostics.Debug.WriteLine(string.Format("{0}  [ThreadID: {1}]  {2} for domain: {3} securityPrincipal: {4}", DateTime.Now.TimeOfDay.ToString(), Thread.CurrentThread.ManagedThreadId.ToString(), CustomExtensions.CurrentMethodName(), domain == null ? "NULL" : (string)domain, securityPrincipal == null ? "NULL" : securityPrincipal));
+            System.Diagnostics.Debug.WriteLine(string.Format("{0}  [ThreadID: {1}]  {2} for domain: {3} securityPrincipal: {4}", DateTime.Now.TimeOfDay.ToString(), Thread.CurrentThread.ManagedThreadId.ToString(), CustomExtensions.CurrentMethodName(), domain == null ? "NULL" : domain, securityPrincipal == null ? "NULL" : securityPrincipal));
 
 
             if (string.IsNullOrWhiteSpace(domain) || string.IsNullOrWhiteSpace(securityPrincipal))
