@@ -189,7 +189,7 @@ namespace Evledex.ActiveDirectory
               // 0x22 (34): PASSWD_NOTREQD lets the object be committed without a password, and
               // ACCOUNTDISABLE keeps it unusable until a password is set and EnableAccount clears
               // bit 0x2.
-              int userAccountControlValue = 0x20 | 0x0002; // 0x0020  (32) ADS_UF_PASSWD_NOTREQD, 0x0002    (2)  ADS_UF_ACCOUNTDISABLE
+              int userAccountControlValue = (int) (ADDataAccess.UserAccountControlFlags.PasswdNotReqd | ADDataAccess.UserAccountControlFlags.AccountDisable);
 
               userAccountDirectoryEntry.Properties["sAMAccountName"].Value = methodParameters.SamAccountName;
               userAccountDirectoryEntry.Properties["userAccountControl"].Value = userAccountControlValue;
@@ -280,10 +280,9 @@ namespace Evledex.ActiveDirectory
             // The cast assumes the attribute holds an int. OR-ing bit 0x2 leaves every other flag
             // unchanged, and disabling an account that is already disabled writes the same value
             // again. For example, 0x200 becomes 0x202.
-            int intUac = (int) dirEntry.Properties["userAccountControl"].Value;
-            int intCurrentValue = intUac;
+            int intCurrentValue = (int) dirEntry.Properties["userAccountControl"].Value;
 
-            int intNewValue = intCurrentValue | 0x0002; // ADS_UF_ACCOUNTDISABLE
+            int intNewValue = intCurrentValue | (int) ADDataAccess.UserAccountControlFlags.AccountDisable;
 
             // Logs the old value both as a number and as decoded flag names, next to the new
             // value.
@@ -348,7 +347,7 @@ namespace Evledex.ActiveDirectory
             int iCurrentValue = (int) dirEntry.Properties["userAccountControl"].Value;
             // Clears only bit 0x2. For example, 0x222 becomes 0x220. The PASSWD_NOTREQD flag set
             // when the account was created is left in place.
-            dirEntry.Properties["userAccountControl"].Value = iCurrentValue & ~0x0002; // ADS_UF_ACCOUNTDISABLE
+            dirEntry.Properties["userAccountControl"].Value = iCurrentValue & ~(int) ADDataAccess.UserAccountControlFlags.AccountDisable;
 
             dirEntry.CommitChanges ();
 
@@ -646,7 +645,7 @@ namespace Evledex.ActiveDirectory
             int iCurrentValue = (int) dirEntry.Properties["userAccountControl"].Value;
             // Clears only bit 0x10 (LOCKOUT) in userAccountControl. For example, 0x212 becomes
             // 0x202, so a disabled account stays disabled.
-            dirEntry.Properties["userAccountControl"].Value = iCurrentValue & ~0x0010; // ADS_UF_LOCKOUT
+            dirEntry.Properties["userAccountControl"].Value = iCurrentValue & ~(int) ADDataAccess.UserAccountControlFlags.Lockout;
 
             dirEntry.CommitChanges ();
 
