@@ -158,9 +158,9 @@ namespace Evledex.ActiveDirectory
         public override string ToString()
         {
             // Shows "N/A" when the dc attribute was empty or missing.
-            string Result = DC;
-            if (string.IsNullOrWhiteSpace(Result)) Result = "N/A";
-            return Result;
+            string result = DC;
+            if (string.IsNullOrWhiteSpace(result)) result = "N/A";
+            return result;
         }
     }
 }

@@ -34,7 +34,7 @@ namespace Evledex.ActiveDirectory
             string ldapFilter = "objectCategory=" + ExchangeActiveSyncDeviceProperties.ObjectCategoryShortName;
             // DN must already be set by the base load; this runs a directory query every time it
             // is called.
-            Devices = ADDataAccess.GetADObjectProperties<ExchangeActiveSyncDeviceProperties>(DN, (string[])null, ldapFilter, ADDataAccess.PartitionScope.LocalPartition);
+            Devices = ADDataAccess.GetADObjectProperties<ExchangeActiveSyncDeviceProperties>(DN, null, ldapFilter, ADDataAccess.PartitionScope.LocalPartition);
         }
 
         public override void GetLdapProperties(DirectoryEntry directoryEntry)

@@ -48,14 +48,14 @@ namespace Evledex.ActiveDirectory
             // The first RDN value is cut off at the next ",OU=" or ",DC=", so
             // "OU=Sales,OU=East,DC=corp" yields "Sales"; any other following RDN type makes the
             // method return null.
-            string ou = ouDN.Substring($"OU=".Length);
+            string ou = ouDN.Substring("OU=".Length);
 
             if (ou.ToUpper().Contains(",OU="))
-                ou = ou.Substring(0, ou.IndexOf($",OU=", StringComparison.CurrentCultureIgnoreCase));
+                ou = ou.Substring(0, ou.IndexOf(",OU=", StringComparison.CurrentCultureIgnoreCase));
             else
             {
                 if (ou.ToUpper().Contains(",DC="))
-                    ou = ou.Substring(0, ou.IndexOf($",DC=", StringComparison.CurrentCultureIgnoreCase));
+                    ou = ou.Substring(0, ou.IndexOf(",DC=", StringComparison.CurrentCultureIgnoreCase));
                 else
                     return null;
             }
@@ -75,8 +75,8 @@ namespace Evledex.ActiveDirectory
 
             // Accepts the name with or without its "OU=" prefix, so "OU=Sales" and "Sales" create
             // the same child.
-            if (name.StartsWith($"OU=", StringComparison.CurrentCultureIgnoreCase))
-                name = name.Substring($"OU=".Length);
+            if (name.StartsWith("OU=", StringComparison.CurrentCultureIgnoreCase))
+                name = name.Substring("OU=".Length);
 
             MethodParameters methodParameters = new MethodParameters { ServerNameOrAdjustedBindPath = null, ObjectName = name, ObjectDirectoryEntry = parentDirectoryEntry };
 
@@ -120,15 +120,15 @@ namespace Evledex.ActiveDirectory
             {
                 // Searches the global catalog, so the object may be found in any domain, and a
                 // filter with no match gives null.
-                SearchResult ou = ADDataAccess.GetObjectProperties(methodParameters.DomainInfo.DistinguishedName, null, methodParameters.Filter, ADDataAccess.PartitionScope.GlobalCatalog);
+                SearchResult searchResult = ADDataAccess.GetObjectProperties(methodParameters.DomainInfo.DistinguishedName, null, methodParameters.Filter, ADDataAccess.PartitionScope.GlobalCatalog);
 
                 // Check if object exists
-                if (ou == null)
+                if (searchResult == null)
                     return null;
 
-                methodParameters.ServerNameOrAdjustedBindPath = ou.Path;
+                methodParameters.ServerNameOrAdjustedBindPath = searchResult.Path;
 
-                DirectoryEntry entry = ou.GetDirectoryEntry();
+                DirectoryEntry entry = searchResult.GetDirectoryEntry();
 
                 if (entry == null || entry.Parent == null)
                     return null;
@@ -138,10 +138,10 @@ namespace Evledex.ActiveDirectory
                 if (!String.Equals(entry.Parent.SchemaClassName, "organizationalUnit", StringComparison.CurrentCultureIgnoreCase))
                     return null;
 
-                OUProperties odProperties = new OUProperties();
-                odProperties.GetLdapProperties(entry.Parent);
+                OUProperties ouProperties = new OUProperties();
+                ouProperties.GetLdapProperties(entry.Parent);
 
-                return odProperties;
+                return ouProperties;
             });
         }
     }

@@ -34,6 +34,6 @@ namespace Evledex.ActiveDirectory
         /// (0x80000000) set plus a scope bit: -2147483646 is global, -2147483644 domain local,
         /// -2147483643 builtin local and -2147483640 universal.
         /// </summary>
-        public QueryFilters() => SecurityGroupFilter = $"(&(objectCategory=group)(|(groupType={(-2147483643).ToString()})(groupType={(-2147483644).ToString()})(groupType={(-2147483646).ToString()})(groupType={(-2147483640).ToString()})))";
+        public QueryFilters() => SecurityGroupFilter = $"(&(objectCategory=group)(|(groupType={-2147483643})(groupType={-2147483644})(groupType={-2147483646})(groupType={-2147483640})))";
     }
 }
